@@ -9,6 +9,8 @@ namespace RentaZo.Addins.Signer.Tests
 {
     public class AddinSignerTests
     {
+        private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "RentaZo.AddinSigner.dll");
+
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
         // Starts the built program as a user does, in the test's own folder, with its input redirected:
@@ -22,7 +24,7 @@ namespace RentaZo.Addins.Signer.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "RentaZo.AddinSigner.dll"));
+            start.ArgumentList.Add(Program);
             foreach (string arg in args)
             {
                 start.ArgumentList.Add(arg);
@@ -58,7 +60,7 @@ namespace RentaZo.Addins.Signer.Tests
         public void SignWritesSignatureThatThePublicKeyVerifies(string option, string signatureFile, string otherFile)
         {
             Run("-g", "Prefix");
-            byte[] assembly = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "RentaZo.AddinSigner.dll"));
+            byte[] assembly = File.ReadAllBytes(Program);
             File.WriteAllBytes(Path.Combine(folder, "Addin.dll"), assembly);
 
             Assert.Contains("The file was signed successfully.", Run(option, "Addin.dll", "PrefixPrivatePublicKey.xml"));
