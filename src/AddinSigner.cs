@@ -162,7 +162,7 @@ namespace RentaZo.Addins.Signer
             StreamWriter sw;
             try
             {
-                using (RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider())
+                using (RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider(2048))
                 {
                     string publicPrivateKeyXML = rsaCryptoServiceProvider.ToXmlString(false);
                     sw = new StreamWriter(args[1] + "PublicKey.xml");

@@ -52,6 +52,7 @@ namespace RentaZo.Addins.Signer.Tests
             Assert.Null(Element(publicKey, "D"));
             Assert.NotNull(Element(privateKey, "D"));
             Assert.Equal(Element(privateKey, "Modulus"), Element(publicKey, "Modulus"));
+            Assert.Equal(256, Convert.FromBase64String(Element(publicKey, "Modulus")).Length);
         }
 
         [Theory]
