@@ -164,13 +164,13 @@ namespace RentaZo.Addins.Signer
             {
                 using (RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider(2048))
                 {
-                    string publicPrivateKeyXML = rsaCryptoServiceProvider.ToXmlString(false);
+                    string publicKeyXML = rsaCryptoServiceProvider.ToXmlString(false);
                     sw = new StreamWriter(args[1] + "PublicKey.xml");
-                    sw.Write(publicPrivateKeyXML);
+                    sw.Write(publicKeyXML);
                     sw.Close();
-                    string publicOnlyKeyXML = rsaCryptoServiceProvider.ToXmlString(true);
+                    string publicPrivateKeyXML = rsaCryptoServiceProvider.ToXmlString(true);
                     sw = new StreamWriter(args[1] + "PrivatePublicKey.xml");
-                    sw.Write(publicOnlyKeyXML);
+                    sw.Write(publicPrivateKeyXML);
                     sw.Close();
                 }
             }
