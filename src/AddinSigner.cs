@@ -45,14 +45,14 @@ namespace RentaZo.Addins.Signer
 
             byte[] hash = null;
             byte[] signedHashValue = null;
-            string rsaRead=null;
+            string keyXML = null;
             using (RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider())
             {
-                using (StreamReader svrr = new StreamReader(keyFilePath))
+                using (StreamReader keyFileReader = new StreamReader(keyFilePath))
                 {
-                    rsaRead = svrr.ReadToEnd();
+                    keyXML = keyFileReader.ReadToEnd();
                 }
-                rsaCryptoServiceProvider.FromXmlString(rsaRead);
+                rsaCryptoServiceProvider.FromXmlString(keyXML);
 
                 SHA1 sha1 = SHA1.Create();
 
@@ -67,7 +67,7 @@ namespace RentaZo.Addins.Signer
             byte[] StoredHashValue = null;
             using (RSACryptoServiceProvider testCryptoServiceProvider = new RSACryptoServiceProvider())
             {
-                testCryptoServiceProvider.FromXmlString(rsaRead);
+                testCryptoServiceProvider.FromXmlString(keyXML);
 
                 SHA1 sha1 = SHA1.Create();
                 StoredHashValue = sha1.ComputeHash(signedBytes);
